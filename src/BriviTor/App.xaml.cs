@@ -1,13 +1,14 @@
 using log4net;
-using BriviTor.Core.Service.API;
-using BriviTor.Infrastructure;
+using MPUpdater.Core.Installer;
+using MPUpdater.Core.Service.API;
+using MPUpdater.Infrastructure;
 using Ninject;
 using System;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
 
-namespace BriviTor
+namespace MPUpdater
 {
     /// <summary>
     /// Interaction logic for App.xaml
@@ -36,7 +37,15 @@ namespace BriviTor
         {
             base.OnStartup(e);
 
-            if (BriviTor.Properties.Resources.ResourceManager == null)
+            // "inf <path>" is the elevated start that HardwareTasksImpl makes to install an INF
+            // driver; it opens no window and exits with the installer's result.
+            if ((e.Args.Length >= 2) && (e.Args[0] == "inf"))
+            {
+                Shutdown(InstallDriverHelper.InstallInfDriver(e.Args[1]));
+                return;
+            }
+
+            if (MPUpdater.Properties.Resources.ResourceManager == null)
             {
                 MessageBox.Show("Resource manager internal error", "Error", MessageBoxButton.OK);
                 Application.Current.Shutdown(0);

@@ -1,13 +1,13 @@
 using log4net;
-using BriviTor.Infrastructure;
-using BriviTor.ViewModel;
+using MPUpdater.Infrastructure;
+using MPUpdater.ViewModel;
 using System;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 
-namespace BriviTor
+namespace MPUpdater
 {
     /// <summary>
     /// Interaction logic for LanguageSelection.xaml

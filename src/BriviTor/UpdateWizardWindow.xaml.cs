@@ -2,11 +2,11 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using BriviTor.ViewModel;
-using BriviTor.WizardPages;
+using MPUpdater.ViewModel;
+using MPUpdater.WizardPages;
 using System.Threading;
 
-namespace BriviTor
+namespace MPUpdater
 {
     /// <summary>
     /// Interaction logic for UpdateWizardWindow.xaml

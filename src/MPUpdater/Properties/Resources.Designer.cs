@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Reflection;
-using Castles.MPUpdater.Core.Properties;
 using MelleTro.Core.Global.Utils;
 
 namespace MPUpdater.Properties

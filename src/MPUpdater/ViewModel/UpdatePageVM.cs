@@ -14,11 +14,9 @@ using System.Xml.XPath;
 using System.Windows.Input;
 using log4net;
 using System.Threading.Tasks;
-using CsBootstrap.Core;
 using MPUpdater.Infrastructure;
 using MPUpdater.Properties;
 using System.Collections.Generic;
-using MPUpdater.Core.Service.API.Impl;
 
 namespace MPUpdater.ViewModel
 {

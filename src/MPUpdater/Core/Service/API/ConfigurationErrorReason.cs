@@ -1,0 +1,9 @@
+namespace MPUpdater.Core.Service.API
+{
+    public enum ConfigurationErrorReason
+    {
+        InvalidXml,
+        HttpError,
+        NetworkError
+    }
+}

@@ -1,0 +1,8 @@
+namespace MPUpdater.Core.Service.API
+{
+    public enum DriverType
+    {
+        ExeFile,
+        InfFile
+    }
+}

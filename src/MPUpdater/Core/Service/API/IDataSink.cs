@@ -1,0 +1,7 @@
+namespace MPUpdater.Core.Service.API
+{
+    public interface IDataSink
+    {
+        void ReadData(byte[] data);
+    }
+}

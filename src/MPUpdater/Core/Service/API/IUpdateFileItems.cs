@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace MPUpdater.Core.Service.API
+{
+    public interface IUpdateFileItems
+    {
+        IEnumerable<IUpdateFileItem> Items { get; }
+    }
+}

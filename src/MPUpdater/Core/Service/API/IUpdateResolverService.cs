@@ -1,0 +1,8 @@
+namespace MPUpdater.Core.Service.API
+{
+    public interface IUpdateResolverService
+    {
+        UpdateInfo GetUpdateInfo(DeviceInfo device);
+        IUpdateFileItems UnzipFromBytes(byte[] fileSource);
+    }
+}

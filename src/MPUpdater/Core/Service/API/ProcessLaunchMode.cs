@@ -1,0 +1,8 @@
+namespace MPUpdater.Core.Service.API
+{
+    public enum ProcessLaunchMode
+    {
+        Initial,
+        Restart1
+    }
+}

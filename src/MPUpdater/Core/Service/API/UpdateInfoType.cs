@@ -1,0 +1,10 @@
+namespace MPUpdater.Core.Service.API
+{
+    public enum UpdateInfoType
+    {
+        UnknownDevice,
+        UpdateOsAvailable,
+        UpdateAppAvailable,
+        AppUpToDate
+    }
+}

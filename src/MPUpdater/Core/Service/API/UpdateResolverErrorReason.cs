@@ -1,0 +1,10 @@
+namespace MPUpdater.Core.Service.API
+{
+    public enum UpdateResolverErrorReason
+    {
+        DataError,
+        HttpError,
+        NetworkError,
+        FilesystemError
+    }
+}

@@ -1,0 +1,9 @@
+namespace MPUpdater.Infrastructure
+{
+	public enum LogEvents
+	{
+		Info,
+		Warn,
+		Error
+	}
+}

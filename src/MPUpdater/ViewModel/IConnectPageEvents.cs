@@ -1,0 +1,6 @@
+namespace MPUpdater.ViewModel
+{
+    public interface IConnectPageEvents : IUIEventsBase
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace MPUpdater.ViewModel
+{
+    public interface ILanguageSelectionEvents : IUIEventsBase
+    {
+        void SelectedLanguage(string locale);
+    }
+}

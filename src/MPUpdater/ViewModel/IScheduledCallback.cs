@@ -1,0 +1,7 @@
+namespace MPUpdater.ViewModel
+{
+    public interface IScheduledCallback
+    {
+        void Cancel();
+    }
+}

@@ -1,0 +1,13 @@
+namespace MPUpdater.ViewModel
+{
+    public enum WizardResult
+    {
+        Cancelled,
+        Updated,
+        DeviceUpToDate,
+        Failed,
+        Unsupported,
+        AskForRestart,
+        WaitForRestart
+    }
+}
