@@ -14,12 +14,10 @@ namespace MelleTro.Core.Global.Utils
     /// </summary>
     public class SingleAssemblyResourceManager : ResourceManager
     {
-        private readonly Assembly assembly;
         private readonly Dictionary<string, ResourceSet> resourceSets = new Dictionary<string, ResourceSet>();
 
         public SingleAssemblyResourceManager(string baseName, Assembly assembly) : base(baseName, assembly)
         {
-            this.assembly = assembly;
         }
 
         /// <summary>
@@ -35,7 +33,7 @@ namespace MelleTro.Core.Global.Utils
                 if (!this.resourceSets.TryGetValue(culture.Name, out resourceSet))
                 {
                     string name = culture.Equals(CultureInfo.InvariantCulture) ? this.BaseNameField : this.BaseNameField + "." + culture.Name;
-                    Stream stream = this.assembly.GetManifestResourceStream(name + ".resources");
+                    Stream stream = this.MainAssembly.GetManifestResourceStream(name + ".resources");
                     if (stream != null)
                     {
                         resourceSet = new ResourceSet(new DeserializingResourceReader(stream));
