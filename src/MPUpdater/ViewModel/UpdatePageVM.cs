@@ -973,7 +973,7 @@ namespace MPUpdater.ViewModel
         {
             if (t.IsCanceled || t.IsFaulted)
             {
-                this.ownerViewModel.DoInstallationFailed();
+                ctx.Post(delegate { this.ownerViewModel.DoInstallationFailed(); }, null);
             }
             else
             {
