@@ -34,7 +34,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -52,9 +52,13 @@ namespace System.Management
         {
             return this.objects.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public const string DevicesVariable = "MPUPDATER_PNP_DEVICES";
 
@@ -96,6 +100,10 @@ namespace System.Management
                 }
             }
             return new ManagementObjectCollection(found);
+        }
+
+        public void Dispose()
+        {
         }
 
         /// <summary>

@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Management;
+using System.Xml.Linq;
 using MPUpdater.Core.Service.API;
+using MPUpdater.Core.Service.Impl;
+using MPUpdater.Service.Impl;
 using Ninject;
 using Xunit;
 
@@ -9,6 +14,35 @@ namespace MPUpdater.Tests
 {
     public class HardwareTasksTests : IDisposable
     {
+        /// <summary>
+        /// The program's configuration, with each terminal's driver an installer at a path relative
+        /// to the application folder.
+        /// </summary>
+        private class RelativeDriverConfiguration : IConfiguration
+        {
+            private readonly IConfiguration config = new ConfigurationServiceImpl();
+            public string Installer;
+
+            public IEnumerable<KnownDevice> GetKnownDevices()
+            {
+                return this.config.GetKnownDevices().Select(x => { x.Driver = new DriverInfo { DriverType = DriverType.ExeFile, Path = this.Installer }; return x; });
+            }
+
+            public string GetFullPath(string path) => this.config.GetFullPath(path);
+            public XElement GetDeviceConfigurationData() => this.config.GetDeviceConfigurationData();
+            public ProcessLaunchMode GetLaunchMode() => this.config.GetLaunchMode();
+            public IList<ISupportedUILanguage> GetSupportedLanguages() => this.config.GetSupportedLanguages();
+            public bool CanOsUpdate() => this.config.CanOsUpdate();
+            public void DecreaseOsUpdateRequestCount() => this.config.DecreaseOsUpdateRequestCount();
+            public void SetOsUpdateAgreement() => this.config.SetOsUpdateAgreement();
+            public bool GetOsUpdateAgreement() => this.config.GetOsUpdateAgreement();
+            public void SetOsUpdateInNextRun(bool state) => this.config.SetOsUpdateInNextRun(state);
+            public void SetWaitForRestartInNextRun(bool state) => this.config.SetWaitForRestartInNextRun(state);
+            public bool IsOsUpdating() => this.config.IsOsUpdating();
+            public bool IsWaitingForRestart() => this.config.IsWaitingForRestart();
+            public void ResetAppSettings() => this.config.ResetAppSettings();
+        }
+
         private readonly string devicesFile = Path.GetTempFileName();
         private readonly IHardwareTasks hardwareTasks;
 
@@ -81,6 +115,25 @@ namespace MPUpdater.Tests
 
             this.Attach(Device("VID_1234&PID_0200", "USB Serial Device", 0));
             Assert.Equal(HardwareTasksErrorReason.ComPortNotFound, this.Failure(() => this.hardwareTasks.GetAssociatedCOMPortName()));
+        }
+
+        [Fact]
+        public void InstallDriverFindsARelativeDriverPathInTheApplicationFolder()
+        {
+            this.Attach(Device("VID_1234&PID_0200", "USB Serial Device", 28));
+            // An installer that exits with 0, in the application folder, which is not the working
+            // directory here.
+            var config = new RelativeDriverConfiguration { Installer = "driver_setup_" + Guid.NewGuid().ToString("N") };
+            File.Copy("/bin/true", config.GetFullPath(config.Installer));
+            try
+            {
+                Assert.False(File.Exists(config.Installer));
+                new HardwareTasksImpl(config).InstallDriver();
+            }
+            finally
+            {
+                File.Delete(config.GetFullPath(config.Installer));
+            }
         }
     }
 }

@@ -145,5 +145,15 @@ namespace MPUpdater.Tests
                 device.Close();
             }
         }
+
+        [Fact]
+        public void AWriteAfterCloseReopensTheLastPort()
+        {
+            var port = new DeviceComPortImpl();
+            // There is no COM7 here, so opening it fails, and so must the reopen.
+            Assert.Throws<IOException>(() => port.Open("COM7"));
+            port.Close();
+            Assert.Throws<IOException>(() => port.WriteData(new byte[] { WnspDeviceImpl.Stx }));
+        }
     }
 }

@@ -10,6 +10,9 @@ namespace MPUpdater.Core.Service.Impl
     {
         private SerialPort com;
         private IDataSink sink;
+        private string portName;
+        // Guards sink and com against the port's thread in com_DataReceived.
+        private readonly object sync = new object();
 
         public DeviceComPortImpl() { }
 
@@ -27,9 +30,12 @@ namespace MPUpdater.Core.Service.Impl
         /// </summary>
         void com_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (sink != null)
+            lock (this.sync)
             {
-                this.sink.ReadData(ReadAvailableData());
+                if (sink != null && this.com != null)
+                {
+                    this.sink.ReadData(ReadAvailableData());
+                }
             }
         }
 
@@ -43,19 +49,23 @@ namespace MPUpdater.Core.Service.Impl
 
         public void Close()
         {
-            try
+            lock (this.sync)
             {
-                if (this.com != null)
+                try
                 {
-                    this.com.Close();
-                    this.com.DataReceived -= new SerialDataReceivedEventHandler(com_DataReceived);
-                    this.com.Dispose();
-                    // With com null, the next Open builds a new SerialPort through InitPort.
-                    this.com = null;
+                    if (this.com != null)
+                    {
+                        this.com.Close();
+                        this.com.DataReceived -= new SerialDataReceivedEventHandler(com_DataReceived);
+                        this.com.Dispose();
+                        // With com null, the next Open or WriteData builds a new SerialPort
+                        // through InitPort.
+                        this.com = null;
+                    }
                 }
-            }
-            catch
-            {
+                catch
+                {
+                }
             }
         }
 
@@ -73,6 +83,7 @@ namespace MPUpdater.Core.Service.Impl
                 InitPort();
             }
 
+            this.portName = portName;
             this.com.PortName = portName;
             // Fixed line settings: 115200 baud, 8 data bits, no parity, one stop bit and no
             // handshake.
@@ -91,7 +102,7 @@ namespace MPUpdater.Core.Service.Impl
             byte[] buffer = new byte[bytesToRead];
             if (bytesToRead > 0)
             {
-                this.com.Read(buffer, 0, bytesToRead);
+                Array.Resize(ref buffer, this.com.Read(buffer, 0, bytesToRead));
             }
             return buffer;
         }
@@ -110,19 +121,22 @@ namespace MPUpdater.Core.Service.Impl
 
         public void UnregisterSink(IDataSink sink)
         {
-            if (this.sink != sink)
+            lock (this.sync)
             {
-                throw new InvalidOperationException("Specified sink is not registered");
+                if (this.sink != sink)
+                {
+                    throw new InvalidOperationException("Specified sink is not registered");
+                }
+                this.sink = null;
             }
-            this.sink = null;
         }
 
         public void WriteData(byte[] data)
         {
             // A closed port is reopened with the name and settings from the last Open.
-            if (!this.com.IsOpen)
+            if (this.com == null || !this.com.IsOpen)
             {
-                this.com.Open();
+                Open(this.portName);
             }
 
             this.com.Write(data, 0, data.Length);

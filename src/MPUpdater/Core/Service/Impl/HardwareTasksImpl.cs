@@ -104,7 +104,7 @@ namespace MPUpdater.Core.Service.Impl
 
                 // File.Exists returns false for a null or empty path, so a driver with no Path
                 // ends here as DriverFileNotFound.
-                if (!File.Exists(deviceDriver.Path))
+                if (!File.Exists(driverPath))
                 {
                     log.Warn("Driver path not found");
                     throw new HardwareTasksException(HardwareTasksErrorReason.DriverFileNotFound);
@@ -114,21 +114,23 @@ namespace MPUpdater.Core.Service.Impl
                 {
                     log.Debug("Install driver, EXE file");
 
-                    var driverInstaller = new Process();
-                    driverInstaller.StartInfo = new ProcessStartInfo()
+                    using (var driverInstaller = new Process())
                     {
-                         FileName = driverPath,
-                         Verb = "runas",
-                    };
-                    log.DebugFormat("Running {0}", driverPath);
-                    driverInstaller.Start();
-                    // Blocks the calling thread until the installer exits.
-                    driverInstaller.WaitForExit();
+                        driverInstaller.StartInfo = new ProcessStartInfo()
+                        {
+                             FileName = driverPath,
+                             Verb = "runas",
+                        };
+                        log.DebugFormat("Running {0}", driverPath);
+                        driverInstaller.Start();
+                        // Blocks the calling thread until the installer exits.
+                        driverInstaller.WaitForExit();
 
-                    log.DebugFormat("Process exit code: {0}", driverInstaller.ExitCode);
-                    if (driverInstaller.ExitCode != 0)
-                    {
-                        throw new HardwareTasksException(HardwareTasksErrorReason.DriverInstallFailed);
+                        log.DebugFormat("Process exit code: {0}", driverInstaller.ExitCode);
+                        if (driverInstaller.ExitCode != 0)
+                        {
+                            throw new HardwareTasksException(HardwareTasksErrorReason.DriverInstallFailed);
+                        }
                     }
                 }
                 else if (deviceDriver.DriverType == DriverType.InfFile)
@@ -140,26 +142,27 @@ namespace MPUpdater.Core.Service.Impl
                     // argument.
                     string cmdLine = string.Format("{0} \"{1}\"", actionInf, driverPath);
 
-                    var driverInstaller = new Process();
-
-                    // The INF is installed by re-launching the assembly that holds
-                    // InstallDriverHelper elevated, so that assembly must be an executable.
-                    string installerLocation = GetInstallerLocation();
-
-                    log.DebugFormat("Running installer: {0} {1}", installerLocation, cmdLine);
-
-                    driverInstaller.StartInfo = new ProcessStartInfo(installerLocation, cmdLine)
+                    using (var driverInstaller = new Process())
                     {
-                        Verb = "runas",
-                    };
-                    driverInstaller.Start();
-                    driverInstaller.WaitForExit();
+                        // The INF is installed by re-launching the assembly that holds
+                        // InstallDriverHelper elevated, so that assembly must be an executable.
+                        string installerLocation = GetInstallerLocation();
 
-                    log.DebugFormat("Process exit code: {0}", driverInstaller.ExitCode);
+                        log.DebugFormat("Running installer: {0} {1}", installerLocation, cmdLine);
 
-                    if (driverInstaller.ExitCode != 0)
-                    {
-                        throw new HardwareTasksException(HardwareTasksErrorReason.DriverInstallFailed, "");
+                        driverInstaller.StartInfo = new ProcessStartInfo(installerLocation, cmdLine)
+                        {
+                            Verb = "runas",
+                        };
+                        driverInstaller.Start();
+                        driverInstaller.WaitForExit();
+
+                        log.DebugFormat("Process exit code: {0}", driverInstaller.ExitCode);
+
+                        if (driverInstaller.ExitCode != 0)
+                        {
+                            throw new HardwareTasksException(HardwareTasksErrorReason.DriverInstallFailed, "");
+                        }
                     }
                 }
                 else
@@ -285,31 +288,32 @@ namespace MPUpdater.Core.Service.Impl
             Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase);
 
             var lmKey = Microsoft.Win32.Registry.LocalMachine;
-            var key = lmKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum");
-
-            foreach (String subkeyName in key.GetSubKeyNames())
+            using (var key = lmKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum"))
             {
-                using (var subkey = key.OpenSubKey(subkeyName))
+                foreach (String subkeyName in key.GetSubKeyNames())
                 {
-                    foreach (String subkeyName2 in subkey.GetSubKeyNames())
+                    using (var subkey = key.OpenSubKey(subkeyName))
                     {
-                        if (_rx.Match(subkeyName2).Success)
+                        foreach (String subkeyName2 in subkey.GetSubKeyNames())
                         {
-                            using (var subkey2 = subkey.OpenSubKey(subkeyName2))
+                            if (_rx.Match(subkeyName2).Success)
                             {
-                                var t = subkey2.GetSubKeyNames();
-                                foreach (String subkeyName3 in t)
+                                using (var subkey2 = subkey.OpenSubKey(subkeyName2))
                                 {
-                                    using (var subkey3 = subkey2.OpenSubKey(subkeyName3))
+                                    var t = subkey2.GetSubKeyNames();
+                                    foreach (String subkeyName3 in t)
                                     {
-                                        using (var subkey4 = subkey3.OpenSubKey("Device Parameters"))
+                                        using (var subkey3 = subkey2.OpenSubKey(subkeyName3))
                                         {
-                                            // Returns the PortName of the first instance under the
-                                            // first matching key, and the search ends there. A
-                                            // missing Device Parameters key makes subkey4 null and
-                                            // this method throws, which the caller logs before it
-                                            // falls back.
-                                            return (String)subkey4.GetValue("PortName");
+                                            using (var subkey4 = subkey3.OpenSubKey("Device Parameters"))
+                                            {
+                                                // Returns the PortName of the first instance under the
+                                                // first matching key, and the search ends there. A
+                                                // missing Device Parameters key makes subkey4 null and
+                                                // this method throws, which the caller logs before it
+                                                // falls back.
+                                                return (String)subkey4.GetValue("PortName");
+                                            }
                                         }
                                     }
                                 }
@@ -374,32 +378,33 @@ namespace MPUpdater.Core.Service.Impl
                 deviceId = deviceId.Replace(@"\", @"\\"); // Need to escape backslash characters for WMI query.
                 String s = "Select * From Win32_PnPEntity Where DeviceID like " + deviceId;
 
-                var searcher = new ManagementObjectSearcher(s);
-                ManagementObjectCollection collection = searcher.Get();
-
-                if (collection.Count == 0)
+                using (var searcher = new ManagementObjectSearcher(s))
+                using (ManagementObjectCollection collection = searcher.Get())
                 {
-                    return null;
+                    if (collection.Count == 0)
+                    {
+                        return null;
+                    }
+
+                    // Two instances matching the same VID/PID prefix are an error rather than an
+                    // arbitrary pick.
+                    if (collection.Count > 1)
+                    {
+                        throw new HardwareTasksException(HardwareTasksErrorReason.MoreThanOneDeviceIdentical, "More than one device with identical VendorId and ProductId. VendorId: " + vendorId + " ; ProductId: " + productId);
+                    }
+
+                    ManagementObject currentObject = collection.Cast<ManagementObject>().First();
+                    var result = new UsbDeviceInfo()
+                    {
+                        ErrorCode = (uint?)currentObject["ConfigManagerErrorCode"],
+                        Name = (String)currentObject["Caption"],
+
+                        ProductId = productId,
+                        Service = (String)currentObject["Service"],
+                        VendorId = vendorId,
+                    };
+                    return result;
                 }
-
-                // Two instances matching the same VID/PID prefix are an error rather than an
-                // arbitrary pick.
-                if (collection.Count > 1)
-                {
-                    throw new HardwareTasksException(HardwareTasksErrorReason.MoreThanOneDeviceIdentical, "More than one device with identical VendorId and ProductId. VendorId: " + vendorId + " ; ProductId: " + productId);
-                }
-
-                ManagementObject currentObject = collection.Cast<ManagementObject>().First();
-                var result = new UsbDeviceInfo()
-                {
-                    ErrorCode = (uint?)currentObject["ConfigManagerErrorCode"],
-                    Name = (String)currentObject["Caption"],
-
-                    ProductId = productId,
-                    Service = (String)currentObject["Service"],
-                    VendorId = vendorId,
-                };
-                return result;
             }
             catch (ManagementException ex)
             {
