@@ -39,6 +39,17 @@ namespace MPUpdater.Tests
             }
         }
 
+        /// <summary>
+        /// Runs posted work at once and lets its failure through.
+        /// </summary>
+        private class FailingContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                d(state);
+            }
+        }
+
         private class EventsRecorder : IUIEventsBase
         {
             public readonly ManualResetEventSlim Restarted = new ManualResetEventSlim();
@@ -155,6 +166,18 @@ namespace MPUpdater.Tests
 
             Assert.True(this.events.Restarted.Wait(TimeSpan.FromSeconds(5.0)));
             Assert.False(this.config.IsWaitingForRestart());
+        }
+
+        [Fact]
+        public void AStoredAgreementStartsNothingWhenTheUpdateLookupFailed()
+        {
+            this.device = new WnspDeviceImpl(new TerminalStandIn("000123456", "1.4.0", "2.1.0", true));
+            this.page = new UpdatePageVM(new HardwareTasksImpl(this.config), this.device, new UpdateResolverServiceImpl(this.config, this.device), this.config);
+            this.config.SetOsUpdateAgreement();
+
+            // A failed lookup leaves no update info, and the auto-start check runs after it all the same.
+            this.Call("RunUpdate", new FailingContext());
+            Assert.False(this.page.CmdStartUpdate.CanExecute(null));
         }
     }
 }

@@ -383,7 +383,7 @@ namespace MPUpdater.ViewModel
             DeviceInfo di = t.Result;
 
             // Leading zeros are dropped for display only; the update service gets the full serial.
-            this.SerialNumber = di.DeviceSerial.TrimStart('0');
+            this.SerialNumber = di.DeviceSerial?.TrimStart('0');
             StatusMessage = Properties.Resources.Update_OnlineUpdateLookup;
 
             this.ownerViewModel.DisplayedImage = DisplayedImageEnum.LookingForUpdate;
@@ -403,7 +403,7 @@ namespace MPUpdater.ViewModel
         {
             syncUi.Post(delegate
             {
-                bool b = config.GetOsUpdateAgreement()
+                bool b = config.GetOsUpdateAgreement() && updateInfo != null
                 && (updateInfo.Info == UpdateInfoType.UpdateOsAvailable || updateInfo.Info == UpdateInfoType.UpdateAppAvailable);
 
                 if (b)
@@ -607,7 +607,8 @@ namespace MPUpdater.ViewModel
                 log.DebugFormat("Uploading: {0} from {1}", fileName, fileNameFull);
                 CustomLogger.LogEvent(LogEvents.Info, "Uploading: {0} from {1}", fileName, fileNameFull);
 
-                ctx.Post(delegate { this.OnUpdateFileStart(fileName, idx, cnt); }, null);
+                int fileIdx = idx;
+                ctx.Post(delegate { this.OnUpdateFileStart(fileName, fileIdx, cnt); }, null);
 
 
                 // param.dat.update is not copied as is; the merged text is written to the device
@@ -803,7 +804,7 @@ namespace MPUpdater.ViewModel
             if (temp.Length == 3 && int.TryParse(temp[1], out number))
             {
                 string strNumber = itemNumber < 10 ? "0" + itemNumber : itemNumber.ToString();
-                resultName = itemName.Replace(temp[1], strNumber);
+                resultName = String.Join("_", temp[0], strNumber, temp[2]);
             }
             else
             {

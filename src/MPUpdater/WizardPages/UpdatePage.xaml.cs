@@ -89,17 +89,15 @@ namespace MPUpdater.WizardPages
             var ret = new Dictionary<string, string>();
             System.Threading.ApartmentState state = System.Threading.Thread.CurrentThread.GetApartmentState();
             bool apartmentStateSet = System.Threading.Thread.CurrentThread.TrySetApartmentState(System.Threading.ApartmentState.STA);
-            System.Threading.Thread.CurrentThread.SetApartmentState(System.Threading.ApartmentState.STA);
             // The dialog is shown only when the thread could be switched to STA.
             if (apartmentStateSet)
             {
+                using (var fileDialog = new System.Windows.Forms.OpenFileDialog()
                 {
-                    var fileDialog = new System.Windows.Forms.OpenFileDialog()
-                    {
-                        Title = "Select update resource files",
-                        Multiselect = true,
-                    };
-
+                    Title = "Select update resource files",
+                    Multiselect = true,
+                })
+                {
                     System.Windows.Forms.DialogResult userClickedOK = fileDialog.ShowDialog();
                     if (userClickedOK == System.Windows.Forms.DialogResult.OK)
                     {
