@@ -20,14 +20,12 @@ namespace MPUpdater.Service.Impl
 	{
 		public ConfigurationServiceImpl()
 		{
-			string xCfg = Resources.AppConfig;
-			this.xeConfiguration = XDocument.Parse(xCfg).Root;
+			this.xeConfiguration = XDocument.Parse(Resources.AppConfig).Root;
 			XElement xSettings = this.xeConfiguration.Element("settings");
 			// ToDictionary throws on a repeated or missing key attribute. A missing settings
 			// element leaves an empty dictionary instead.
-			this.settings = ((xSettings == null) ? null : xSettings.Elements("item").ToDictionary((XElement x) => (string)x.Attribute("key"), (XElement x) => (string)x));
-			bool flag = this.settings == null;
-			if (flag)
+			this.settings = ((xSettings == null) ? null : xSettings.Elements("item").ToDictionary(x => (string)x.Attribute("key"), x => (string)x));
+			if (this.settings == null)
 			{
 				this.settings = new Dictionary<string, string>();
 			}
@@ -43,8 +41,7 @@ namespace MPUpdater.Service.Impl
 			{
 				// Parsed anew on every call. Malformed XML surfaces as a ConfigurationException
 				// with reason InvalidXml.
-				XDocument xd = XDocument.Parse(Resources.DeviceConfig);
-				return xd.Root;
+				return XDocument.Parse(Resources.DeviceConfig).Root;
 			}
 			catch (XmlException ex)
 			{
@@ -56,44 +53,33 @@ namespace MPUpdater.Service.Impl
 		{
 			// Anything other than a ProcessLaunchMode, including no entry at all, means Initial.
 			object val = Application.Current.Properties["mode"];
-			bool flag = val is ProcessLaunchMode;
-			ProcessLaunchMode result;
-			if (flag)
+			if (val is ProcessLaunchMode)
 			{
-				result = (ProcessLaunchMode)val;
+				return (ProcessLaunchMode)val;
 			}
-			else
-			{
-				result = ProcessLaunchMode.Initial;
-			}
-			return result;
+			return ProcessLaunchMode.Initial;
 		}
 
 		public IList<ISupportedUILanguage> GetSupportedLanguages()
 		{
 			// Requires a languages element. Each entry wraps its node and reads its attributes on
 			// access.
-			IList<ISupportedUILanguage> ret = (from x in this.xeConfiguration.Element("languages").Elements("language")
-			select new ConfigurationServiceImpl.SupportedUILanguage(x)).ToList<ISupportedUILanguage>();
-			return ret;
+			return (from x in this.xeConfiguration.Element("languages").Elements("language")
+			select new SupportedUILanguage(x)).ToList<ISupportedUILanguage>();
 		}
 
 		public bool CanOsUpdate()
 		{
-			bool ret = Settings.Default.OsUpdateAllowedRequestCount > 0;
-			return ret;
+			return Settings.Default.OsUpdateAllowedRequestCount > 0;
 		}
 
 		public void DecreaseOsUpdateRequestCount()
 		{
 			// Floors at zero, so the count never goes negative. From the default of 3, CanOsUpdate
 			// turns false after three calls.
-			bool flag = Settings.Default.OsUpdateAllowedRequestCount > 0;
-			if (flag)
+			if (Settings.Default.OsUpdateAllowedRequestCount > 0)
 			{
-				Settings @default = Settings.Default;
-				int osUpdateAllowedRequestCount = @default.OsUpdateAllowedRequestCount;
-				@default.OsUpdateAllowedRequestCount = osUpdateAllowedRequestCount - 1;
+				Settings.Default.OsUpdateAllowedRequestCount--;
 				Settings.Default.Save();
 			}
 		}
@@ -108,8 +94,7 @@ namespace MPUpdater.Service.Impl
 
 		public bool GetOsUpdateAgreement()
 		{
-			bool ret = Settings.Default.OsUpdateAgreement;
-			return ret;
+			return Settings.Default.OsUpdateAgreement;
 		}
 
 		public void SetOsUpdateInNextRun(bool state)
@@ -126,14 +111,12 @@ namespace MPUpdater.Service.Impl
 
 		public bool IsOsUpdating()
 		{
-			bool ret = Settings.Default.OsUpdatingInNextRun;
-			return ret;
+			return Settings.Default.OsUpdatingInNextRun;
 		}
 
 		public bool IsWaitingForRestart()
 		{
-			bool ret = Settings.Default.WaitForRestartInNextRun;
-			return ret;
+			return Settings.Default.WaitForRestartInNextRun;
 		}
 
 		public void ResetAppSettings()
@@ -148,7 +131,7 @@ namespace MPUpdater.Service.Impl
 
 		private IEnumerable<KnownDevice> ParseKnownDevices()
 		{
-			IEnumerable<KnownDevice> ret = from x in this.xeConfiguration.Element("devices").Elements("device")
+			return from x in this.xeConfiguration.Element("devices").Elements("device")
 			select new KnownDevice
 			{
 				// Hex without a 0x prefix, e.g. "1A2B" gives 6699. Enum.Parse below is
@@ -162,41 +145,36 @@ namespace MPUpdater.Service.Impl
 					Path = this.GetDriverFilePath((string)x.Attribute("driverPath"), Resources.DriverSource)
 				}
 			};
-			return ret;
 		}
 
 		public IEnumerable<KnownDevice> GetKnownDevices()
 		{
-			IEnumerable<KnownDevice> ret = this.knownDevices.Value;
-			return ret;
+			return this.knownDevices.Value;
 		}
 
 		public string GetFullPath(string path)
 		{
 			// Path.Combine returns an absolute path unchanged; a relative one resolves against the
 			// application folder, not the working directory.
-			string basePath = AppDomain.CurrentDomain.BaseDirectory;
-			string ret = Path.Combine(basePath, path);
-			return ret;
+			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path);
 		}
 
 		private string GetDriverFilePath(string fileName, byte[] fileSource)
 		{
 			// No driverPath means no driver file, and null is returned without touching the
 			// archive.
-			bool flag = string.IsNullOrEmpty(fileName);
 			string result;
-			if (flag)
+			if (string.IsNullOrEmpty(fileName))
 			{
 				result = null;
 			}
 			else
 			{
-				string ret = null;
+				result = null;
 				try
 				{
 					// A GUID-named folder per call keeps repeated extractions from sharing files.
-					string tempDir = Path.Combine(Path.GetTempPath(), "Driver_" + Guid.NewGuid().ToString());
+					string tempDir = Path.Combine(Path.GetTempPath(), "Driver_" + Guid.NewGuid());
 					using (Stream mem = new MemoryStream(fileSource))
 					{
 						ZipInputStream zipStream = new ZipInputStream(mem);
@@ -205,8 +183,7 @@ namespace MPUpdater.Service.Impl
 						{
 							// The folder is created only once the archive yields an entry, so an
 							// empty archive leaves no folder and returns null.
-							bool flag2 = !Directory.Exists(tempDir);
-							if (flag2)
+							if (!Directory.Exists(tempDir))
 							{
 								Directory.CreateDirectory(tempDir);
 							}
@@ -214,7 +191,7 @@ namespace MPUpdater.Service.Impl
 							// file name overwrite each other. The match below still uses the full
 							// entry name.
 							string fileNameOnly = Path.GetFileName(file.Name);
-							ConfigurationServiceImpl.log.Debug("Unzip file: " + file.Name);
+							log.Debug("Unzip file: " + file.Name);
 							byte[] buffer = new byte[4096];
 							string dst = Path.Combine(tempDir, fileNameOnly);
 							using (FileStream outfile = File.Create(dst))
@@ -222,14 +199,12 @@ namespace MPUpdater.Service.Impl
 								StreamUtils.Copy(zipStream, outfile, buffer);
 							}
 							// If no entry name equals fileName exactly, the result stays null.
-							bool flag3 = file.Name == fileName;
-							if (flag3)
+							if (file.Name == fileName)
 							{
-								ret = dst;
+								result = dst;
 							}
 						}
 					}
-					result = ret;
 				}
 				catch (SharpZipBaseException ex)
 				{
@@ -237,9 +212,9 @@ namespace MPUpdater.Service.Impl
 					// UpdateResolverException, told apart by reason.
 					throw new UpdateResolverException(UpdateResolverErrorReason.DataError, "Cannot open ZIP file", ex);
 				}
-				catch (IOException ex2)
+				catch (IOException ex)
 				{
-					throw new UpdateResolverException(UpdateResolverErrorReason.FilesystemError, "Cannot create temp file", ex2);
+					throw new UpdateResolverException(UpdateResolverErrorReason.FilesystemError, "Cannot create temp file", ex);
 				}
 			}
 			return result;
@@ -265,8 +240,7 @@ namespace MPUpdater.Service.Impl
 				get
 				{
 					// A missing attribute yields null rather than an exception.
-					string ret = (string)this.langNode.Attribute("locale");
-					return ret;
+					return (string)this.langNode.Attribute("locale");
 				}
 			}
 
@@ -274,8 +248,7 @@ namespace MPUpdater.Service.Impl
 			{
 				get
 				{
-					string ret = (string)this.langNode.Attribute("img");
-					return ret;
+					return (string)this.langNode.Attribute("img");
 				}
 			}
 
@@ -283,8 +256,7 @@ namespace MPUpdater.Service.Impl
 			{
 				get
 				{
-					string ret = (string)this.langNode.Attribute("caption");
-					return ret;
+					return (string)this.langNode.Attribute("caption");
 				}
 			}
 
