@@ -18,8 +18,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				bool flag = Resources.resourceMan == null;
-				if (flag)
+				if (Resources.resourceMan == null)
 				{
 					Resources.resourceMan = new SingleAssemblyResourceManager("MPUpdater.Properties.Resources", typeof(Resources).Assembly);
 				}
@@ -44,8 +43,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				object obj = Resources.ResourceManager.GetObject("APP_UPDATE_CASTLES_MP200", Resources.resourceCulture);
-				return (byte[])obj;
+				return (byte[])Resources.ResourceManager.GetObject("APP_UPDATE_CASTLES_MP200", Resources.resourceCulture);
 			}
 		}
 
@@ -53,8 +51,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("AppConfig", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("AppConfig", Resources.resourceCulture);
 			}
 		}
 
@@ -62,8 +59,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Bank_Name", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Bank_Name", Resources.resourceCulture);
 			}
 		}
 
@@ -71,8 +67,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Btn_Cancel", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Btn_Cancel", Resources.resourceCulture);
 			}
 		}
 
@@ -80,8 +75,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Btn_Continue", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Btn_Continue", Resources.resourceCulture);
 			}
 		}
 
@@ -89,8 +83,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Btn_Done", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Btn_Done", Resources.resourceCulture);
 			}
 		}
 
@@ -98,8 +91,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Btn_Retry", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Btn_Retry", Resources.resourceCulture);
 			}
 		}
 
@@ -107,8 +99,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Btn_StartUpdate", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Btn_StartUpdate", Resources.resourceCulture);
 			}
 		}
 
@@ -116,8 +107,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Chkbox_UpdateConsent", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Chkbox_UpdateConsent", Resources.resourceCulture);
 			}
 		}
 
@@ -125,8 +115,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Connect_Connected", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Connect_Connected", Resources.resourceCulture);
 			}
 		}
 
@@ -134,8 +123,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Connect_ConnectingDevice", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Connect_ConnectingDevice", Resources.resourceCulture);
 			}
 		}
 
@@ -143,8 +131,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Connect_DeviceDetected", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Connect_DeviceDetected", Resources.resourceCulture);
 			}
 		}
 
@@ -152,8 +139,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Connect_InstallDriver", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Connect_InstallDriver", Resources.resourceCulture);
 			}
 		}
 
@@ -161,8 +147,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Connect_PlugDevice", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Connect_PlugDevice", Resources.resourceCulture);
 			}
 		}
 
@@ -170,8 +155,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Connect_ScanningDevice", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Connect_ScanningDevice", Resources.resourceCulture);
 			}
 		}
 
@@ -179,8 +163,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("DeviceConfig", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("DeviceConfig", Resources.resourceCulture);
 			}
 		}
 
@@ -188,8 +171,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				object obj = Resources.ResourceManager.GetObject("DriverSource", Resources.resourceCulture);
-				return (byte[])obj;
+				return (byte[])Resources.ResourceManager.GetObject("DriverSource", Resources.resourceCulture);
 			}
 		}
 
@@ -197,8 +179,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("flag_cz", Resources.resourceCulture);
-				return (global::System.Drawing.Bitmap)@object;
+				return (global::System.Drawing.Bitmap)Resources.ResourceManager.GetObject("flag_cz", Resources.resourceCulture);
 			}
 		}
 
@@ -206,8 +187,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("flag_gb", Resources.resourceCulture);
-				return (global::System.Drawing.Bitmap)@object;
+				return (global::System.Drawing.Bitmap)Resources.ResourceManager.GetObject("flag_gb", Resources.resourceCulture);
 			}
 		}
 
@@ -215,8 +195,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				object @object = Resources.ResourceManager.GetObject("flag_nl", Resources.resourceCulture);
-				return (global::System.Drawing.Bitmap)@object;
+				return (global::System.Drawing.Bitmap)Resources.ResourceManager.GetObject("flag_nl", Resources.resourceCulture);
 			}
 		}
 
@@ -224,8 +203,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Lbl_DeviceName", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Lbl_DeviceName", Resources.resourceCulture);
 			}
 		}
 
@@ -233,8 +211,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Lbl_Serial", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Lbl_Serial", Resources.resourceCulture);
 			}
 		}
 
@@ -242,8 +219,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("MainWindowTitle", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("MainWindowTitle", Resources.resourceCulture);
 			}
 		}
 
@@ -251,8 +227,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Msg_Cancel", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Msg_Cancel", Resources.resourceCulture);
 			}
 		}
 
@@ -260,8 +235,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Msg_ConfirmExit", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Msg_ConfirmExit", Resources.resourceCulture);
 			}
 		}
 
@@ -269,8 +243,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Msg_Intro", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Msg_Intro", Resources.resourceCulture);
 			}
 		}
 
@@ -278,8 +251,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Msg_No", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Msg_No", Resources.resourceCulture);
 			}
 		}
 
@@ -287,8 +259,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Msg_Yes", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Msg_Yes", Resources.resourceCulture);
 			}
 		}
 
@@ -296,8 +267,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("msgDeviceName", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("msgDeviceName", Resources.resourceCulture);
 			}
 		}
 
@@ -305,8 +275,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				object obj = Resources.ResourceManager.GetObject("OS_KEY_CASTLES_MP200", Resources.resourceCulture);
-				return (byte[])obj;
+				return (byte[])Resources.ResourceManager.GetObject("OS_KEY_CASTLES_MP200", Resources.resourceCulture);
 			}
 		}
 
@@ -314,8 +283,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				object obj = Resources.ResourceManager.GetObject("OS_UPDATE_CASTLES_MP200", Resources.resourceCulture);
-				return (byte[])obj;
+				return (byte[])Resources.ResourceManager.GetObject("OS_UPDATE_CASTLES_MP200", Resources.resourceCulture);
 			}
 		}
 
@@ -323,8 +291,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Result_Cancelled", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Result_Cancelled", Resources.resourceCulture);
 			}
 		}
 
@@ -332,8 +299,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Result_Failed", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Result_Failed", Resources.resourceCulture);
 			}
 		}
 
@@ -341,8 +307,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Result_Succeeded", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Result_Succeeded", Resources.resourceCulture);
 			}
 		}
 
@@ -350,8 +315,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Result_TerminalRestartAsk", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Result_TerminalRestartAsk", Resources.resourceCulture);
 			}
 		}
 
@@ -359,8 +323,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Result_TerminalRestartWait", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Result_TerminalRestartWait", Resources.resourceCulture);
 			}
 		}
 
@@ -368,8 +331,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Result_Unsupported", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Result_Unsupported", Resources.resourceCulture);
 			}
 		}
 
@@ -377,8 +339,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_Downloading", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_Downloading", Resources.resourceCulture);
 			}
 		}
 
@@ -386,8 +347,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_NoUpdateNeeded", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_NoUpdateNeeded", Resources.resourceCulture);
 			}
 		}
 
@@ -395,8 +355,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_OnlineUpdateLookup", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_OnlineUpdateLookup", Resources.resourceCulture);
 			}
 		}
 
@@ -404,8 +363,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_OsUpdating", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_OsUpdating", Resources.resourceCulture);
 			}
 		}
 
@@ -413,8 +371,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_Progress", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_Progress", Resources.resourceCulture);
 			}
 		}
 
@@ -422,8 +379,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_ReadingStatus", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_ReadingStatus", Resources.resourceCulture);
 			}
 		}
 
@@ -431,8 +387,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_Reconnect", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_Reconnect", Resources.resourceCulture);
 			}
 		}
 
@@ -440,8 +395,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_Reconnect_Caption", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_Reconnect_Caption", Resources.resourceCulture);
 			}
 		}
 
@@ -449,8 +403,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_Reinstall", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_Reinstall", Resources.resourceCulture);
 			}
 		}
 
@@ -458,8 +411,7 @@ namespace MPUpdater.Properties
 		{
 			get
 			{
-				string text = Resources.ResourceManager.GetString("Update_UpdateAvailable", Resources.resourceCulture);
-				return text;
+				return Resources.ResourceManager.GetString("Update_UpdateAvailable", Resources.resourceCulture);
 			}
 		}
 
