@@ -13,13 +13,11 @@ namespace MPUpdater.Infrastructure
 			// Only a boxed true counts. Null or any other value is false, and the parameter
 			// "invert" flips the result.
 			bool val = object.Equals(value, true);
-			bool flag = object.Equals("invert", parameter);
-			if (flag)
+			if (object.Equals("invert", parameter))
 			{
 				val = !val;
 			}
-			object result = val ? Visibility.Visible : Visibility.Collapsed;
-			return result;
+			return val ? Visibility.Visible : Visibility.Collapsed;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -12,18 +12,14 @@ namespace MPUpdater.Infrastructure
 			bool conditionValue = object.Equals(true, value);
 			// The parameter is "whenTrue|whenFalse", e.g. "200|0" against a GridLength target
 			// gives 200 pixels when true and 0 otherwise. A false value needs the second part.
-			string[] words = ((string)parameter).Split(new char[]
-			{
-				'|'
-			});
+			string[] words = ((string)parameter).Split('|');
 			string valueFromParam = words[conditionValue ? 0 : 1];
-			bool flag = targetType == typeof(GridLength);
 			object result;
-			if (flag)
+			if (targetType == typeof(GridLength))
 			{
 				// Invariant culture keeps parsing independent of the selected UI language.
 				int width = (int)System.Convert.ChangeType(valueFromParam, typeof(int), CultureInfo.InvariantCulture);
-				result = new GridLength((double)width, GridUnitType.Pixel);
+				result = new GridLength(width, GridUnitType.Pixel);
 			}
 			else
 			{

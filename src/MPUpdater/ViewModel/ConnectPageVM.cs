@@ -107,8 +107,7 @@ namespace MPUpdater.ViewModel
             })
             .ContinueWith((t) =>
             {
-                var mpMode = t.Result;
-                UpdateDeviceConnectionMode(mpMode);
+                UpdateDeviceConnectionMode(t.Result);
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 

@@ -64,11 +64,11 @@ namespace MPUpdater.ViewModel
                     if(iconRes == null)
                     {
                         var resourceManager = new System.Resources.ResourceManager(typeof(MPUpdater.Properties.Resources));
-                        // The resource must exist and be a System.Drawing.Bitmap. Otherwise x is
-                        // null and Save throws.
-                        var x = resourceManager.GetObject(lang.IconResource) as System.Drawing.Bitmap;
+                        // The resource must exist and be a System.Drawing.Bitmap. Otherwise bitmap
+                        // is null and Save throws.
+                        var bitmap = resourceManager.GetObject(lang.IconResource) as System.Drawing.Bitmap;
                         var stream = new System.IO.MemoryStream();
-                        x.Save(stream, ImageFormat.Bmp);
+                        bitmap.Save(stream, ImageFormat.Bmp);
                         // Rewound so the BitmapImage decodes from the start of the BMP data. The
                         // stream is left open for it to read from.
                         stream.Position = 0;

@@ -38,8 +38,7 @@ namespace MPUpdater.ViewModel
 			{
 				// The icon is rebuilt only when the value actually changed, so assigning the same
 				// state again does no image work.
-				bool value2 = base.SetValue<DisplayedImageEnum>(value, ref this.displayedImage, () => this.DisplayedImage);
-				if (value2)
+				if (base.SetValue(value, ref this.displayedImage, () => this.DisplayedImage))
 				{
 					this.UpdateIconSource();
 				}
@@ -54,11 +53,10 @@ namespace MPUpdater.ViewModel
 			}
 			set
 			{
-				bool changed = base.SetValue<byte[]>(value, ref this.realImageBytes, () => this.RealImageBytes);
+				bool changed = base.SetValue(value, ref this.realImageBytes, () => this.RealImageBytes);
 				// New bytes reload the icon only while the real image is on screen; otherwise they
 				// wait until DisplayedImage switches to RealImage.
-				bool flag = changed && this.DisplayedImage == DisplayedImageEnum.RealImage;
-				if (flag)
+				if (changed && this.DisplayedImage == DisplayedImageEnum.RealImage)
 				{
 					this.UpdateIconSource();
 				}
@@ -68,8 +66,7 @@ namespace MPUpdater.ViewModel
 		private void UpdateIconSource()
 		{
 			DisplayedImageEnum displayedImage = this.DisplayedImage;
-			bool flag = displayedImage == DisplayedImageEnum.RealImage;
-			if (flag)
+			if (displayedImage == DisplayedImageEnum.RealImage)
 			{
 				// RealImageBytes must be set before RealImage is selected, because a MemoryStream
 				// cannot wrap a null array.
@@ -128,7 +125,7 @@ namespace MPUpdater.ViewModel
 			}
 			set
 			{
-				base.SetValue<ImageSource>(value, ref this.iconImageSource, () => this.IconImageSource);
+				base.SetValue(value, ref this.iconImageSource, () => this.IconImageSource);
 			}
 		}
 

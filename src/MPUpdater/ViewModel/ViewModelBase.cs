@@ -43,11 +43,10 @@ namespace MPUpdater.ViewModel
 
 		string GetNameFromExpression<T>(Expression<Func<T>> prop)
 		{
-			var lambda = (LambdaExpression)prop;
+			LambdaExpression lambda = prop;
 			if (lambda == null)
 				throw new ArgumentException();
 
-			MemberExpression memberExpression = null;
 			// Only a bare member access such as () => Name is accepted; a null lambda or any other
 			// body throws ArgumentException.
 			if (lambda.Body.NodeType != ExpressionType.MemberAccess)
@@ -55,20 +54,17 @@ namespace MPUpdater.ViewModel
 				throw new ArgumentException();
 			}
 
-			memberExpression = (MemberExpression)lambda.Body;
-			return memberExpression.Member.Name;
+			return ((MemberExpression)lambda.Body).Member.Name;
 		}
 
 		protected RelayCommand CreateCommand(Action action)
 		{
-			var cmd = RelayCommand.Create(action);
-			return cmd;
+			return RelayCommand.Create(action);
 		}
 		
 		protected RelayCommand CreateCommand(Action<object> action)
 		{
-			var cmd = RelayCommand.Create(action);
-			return cmd;
+			return RelayCommand.Create(action);
 		}
 
 		#endregion
