@@ -275,9 +275,7 @@ namespace MPUpdater.Core.Service.Impl
         private String GetInstallerLocation()
         {
             // Location is the file path of the loaded assembly.
-            var installAssembly = Assembly.GetAssembly(typeof(InstallDriverHelper));
-            var installLocation = installAssembly.Location;
-            return installLocation;
+            return Assembly.GetAssembly(typeof(InstallDriverHelper)).Location;
         }
 
         private string GetComPortUsingRegistry(int vendorId, int productId)
@@ -285,34 +283,32 @@ namespace MPUpdater.Core.Service.Impl
             // Example: 4660 and 43981 give ^VID_1234.PID_ABCD. The '.' matches the '&' separator,
             // and IgnoreCase accepts lowercase hex.
             String pattern = String.Format("^VID_{0:X4}.PID_{1:X4}", vendorId, productId);
-            Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase);
+            Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
 
-            var lmKey = Microsoft.Win32.Registry.LocalMachine;
-            using (var key = lmKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum"))
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum"))
             {
-                foreach (String subkeyName in key.GetSubKeyNames())
+                foreach (String enumeratorName in key.GetSubKeyNames())
                 {
-                    using (var subkey = key.OpenSubKey(subkeyName))
+                    using (var enumeratorKey = key.OpenSubKey(enumeratorName))
                     {
-                        foreach (String subkeyName2 in subkey.GetSubKeyNames())
+                        foreach (String deviceName in enumeratorKey.GetSubKeyNames())
                         {
-                            if (_rx.Match(subkeyName2).Success)
+                            if (regex.Match(deviceName).Success)
                             {
-                                using (var subkey2 = subkey.OpenSubKey(subkeyName2))
+                                using (var deviceKey = enumeratorKey.OpenSubKey(deviceName))
                                 {
-                                    var t = subkey2.GetSubKeyNames();
-                                    foreach (String subkeyName3 in t)
+                                    foreach (String instanceName in deviceKey.GetSubKeyNames())
                                     {
-                                        using (var subkey3 = subkey2.OpenSubKey(subkeyName3))
+                                        using (var instanceKey = deviceKey.OpenSubKey(instanceName))
                                         {
-                                            using (var subkey4 = subkey3.OpenSubKey("Device Parameters"))
+                                            using (var parametersKey = instanceKey.OpenSubKey("Device Parameters"))
                                             {
                                                 // Returns the PortName of the first instance under the
                                                 // first matching key, and the search ends there. A
-                                                // missing Device Parameters key makes subkey4 null and
-                                                // this method throws, which the caller logs before it
-                                                // falls back.
-                                                return (String)subkey4.GetValue("PortName");
+                                                // missing Device Parameters key makes parametersKey null
+                                                // and this method throws, which the caller logs before
+                                                // it falls back.
+                                                return (String)parametersKey.GetValue("PortName");
                                             }
                                         }
                                     }
@@ -361,8 +357,8 @@ namespace MPUpdater.Core.Service.Impl
             // Takes the last parenthesised text of the caption, so "USB Serial Device (COM5)"
             // gives "COM5". With no match, Groups[1].Value is an empty string, which the caller
             // treats as not found.
-            var regex2 = new Regex(@"\(([^\)]+)\)\s*$");
-            var parsed = regex2.Match(deviceInfo.Name);
+            var regex = new Regex(@"\(([^\)]+)\)\s*$");
+            var parsed = regex.Match(deviceInfo.Name);
             if (parsed == null) return null;
             return parsed.Groups[1].Value;
         }
@@ -376,9 +372,9 @@ namespace MPUpdater.Core.Service.Impl
                 String deviceId = String.Format(@"'USB\VID_{0:X4}&PID_{1:X4}%'", vendorId, productId);
                 // Escaping turns this into 'USB\\VID_1234&PID_ABCD%'.
                 deviceId = deviceId.Replace(@"\", @"\\"); // Need to escape backslash characters for WMI query.
-                String s = "Select * From Win32_PnPEntity Where DeviceID like " + deviceId;
+                String query = "Select * From Win32_PnPEntity Where DeviceID like " + deviceId;
 
-                using (var searcher = new ManagementObjectSearcher(s))
+                using (var searcher = new ManagementObjectSearcher(query))
                 using (ManagementObjectCollection collection = searcher.Get())
                 {
                     if (collection.Count == 0)
@@ -447,8 +443,7 @@ namespace MPUpdater.Core.Service.Impl
             {
                 get
                 {
-                    String id = "PID: " + ProductId + "; VID: " + VendorId;
-                    return id;
+                    return "PID: " + ProductId + "; VID: " + VendorId;
                 }
             }
         }
