@@ -202,8 +202,7 @@ namespace MPUpdater.Core.Service.Impl
       {
         throw new Exception("Empty Name");
       }
-      var res = (name == xName.Value);
-      return res;
+      return name == xName.Value;
     }
 
     private string GetDeviceName(DeviceInfo device, XElement devicesConfig)
@@ -226,27 +225,25 @@ namespace MPUpdater.Core.Service.Impl
         throw new Exception("Empty Name attribute.");
       }
 
-      var s_serial = (serialNumber != null) ? serialNumber.Value : "";
-      var s_vendor = (vendorId != null) ? vendorId.Value : "";
-      var s_product = (productId != null) ? productId.Value : "";
+      var serialPattern = (serialNumber != null) ? serialNumber.Value : "";
+      var vendorPattern = (vendorId != null) ? vendorId.Value : "";
+      var productPattern = (productId != null) ? productId.Value : "";
 
-      var serial = s_serial == String.Empty;
-      var vendor = s_vendor == String.Empty;
-      var product = s_product == String.Empty;
+      var anySerial = serialPattern == String.Empty;
+      var anyVendor = vendorPattern == String.Empty;
+      var anyProduct = productPattern == String.Empty;
 
-      var serialRx = (s_serial == String.Empty) ? null : new Regex(s_serial);
-      var vendorRx = (s_vendor == String.Empty) ? null : new Regex(s_vendor);
-      var productRx = (s_product == String.Empty) ? null : new Regex(s_product);
+      var serialRx = (serialPattern == String.Empty) ? null : new Regex(serialPattern);
+      var vendorRx = (vendorPattern == String.Empty) ? null : new Regex(vendorPattern);
+      var productRx = (productPattern == String.Empty) ? null : new Regex(productPattern);
       
 
       // An empty or absent attribute matches any device. Short-circuiting means a null regex is
       // never used. IDs are compared as four-digit uppercase hex (0x1A2 becomes "01A2"). IsMatch
       // finds a match anywhere in the text unless the pattern itself is anchored.
-      var result = ((serial || serialRx.IsMatch(device.SerialNumber))
-                     && (vendor || vendorRx.IsMatch(device.VendorId.ToString("X4")))
-                     && (product || productRx.IsMatch(device.ProductId.ToString("X4"))));
-
-      return result;
+      return ((anySerial || serialRx.IsMatch(device.SerialNumber))
+                     && (anyVendor || vendorRx.IsMatch(device.VendorId.ToString("X4")))
+                     && (anyProduct || productRx.IsMatch(device.ProductId.ToString("X4"))));
     }
 
     public IUpdateFileItems UnzipFromBytes(byte[] fileSource)
@@ -302,8 +299,7 @@ namespace MPUpdater.Core.Service.Impl
               unzippedFiles.Add(paramFile);
             }
 
-            IUpdateFileItems updateFiles = new UpdateFileItems(unzippedFiles);
-            return updateFiles;
+            return new UpdateFileItems(unzippedFiles);
           }
         }
       }
