@@ -95,8 +95,7 @@ namespace MPUpdater.ViewModel
             /// </summary>
             public override string ToString()
             {
-                string strRow = String.Format("{0}|{1}|{2}|{3}|", IsMandatory, ItemNumber, ItemTypeCode, ItemFileName);
-                return strRow;
+                return String.Format("{0}|{1}|{2}|{3}|", IsMandatory, ItemNumber, ItemTypeCode, ItemFileName);
             }
         }
 
@@ -187,8 +186,7 @@ namespace MPUpdater.ViewModel
             MPDeviceMode deviceMode = this.hardwareTasks.GetDeviceMode();
             if (deviceMode != MPDeviceMode.Online)
             {
-                Boolean bWaitingForRestart = config.IsWaitingForRestart();
-                if (bWaitingForRestart)
+                if (config.IsWaitingForRestart())
                 {
                     this.RunWaitForRestart(SynchronizationContext.Current, deviceMode);
                 }
@@ -208,8 +206,7 @@ namespace MPUpdater.ViewModel
                 SynchronizationContext syncUi = SynchronizationContext.Current;
                 Task.Factory.StartNew<DeviceInfo>(() =>
                 {
-                    DeviceInfo di = AcquireDeviceInfo(syncUi);
-                    return di;
+                    return AcquireDeviceInfo(syncUi);
                 }).ContinueWith(t => OnDeviceInfo(t, syncUi), TaskScheduler.FromCurrentSynchronizationContext());
             }
         }
@@ -403,10 +400,10 @@ namespace MPUpdater.ViewModel
         {
             syncUi.Post(delegate
             {
-                bool b = config.GetOsUpdateAgreement() && updateInfo != null
+                bool autoStart = config.GetOsUpdateAgreement() && updateInfo != null
                 && (updateInfo.Info == UpdateInfoType.UpdateOsAvailable || updateInfo.Info == UpdateInfoType.UpdateAppAvailable);
 
-                if (b)
+                if (autoStart)
                 {
                     this.cmdStartUpdate.SetCanExecute(true);
                     this.CmdStartUpdate.Execute(null);
@@ -504,8 +501,7 @@ namespace MPUpdater.ViewModel
             set
             {
                 // The command state changes only when the value actually changed.
-                Boolean b = this.SetValue(value, ref bUpdateConsent, () => UpdateConsent);
-                if (b)
+                if (this.SetValue(value, ref bUpdateConsent, () => UpdateConsent))
                 {
                     OnUpdateConsentChanged();
                 }
@@ -634,7 +630,7 @@ namespace MPUpdater.ViewModel
                             res = this.wnspDevice.WriteFile(inFile, "param.dat", new SyncProgressReport(this, ctx));
                             if (!res)
                             {
-                                string strError = String.Format("File upload failed for param.dat");
+                                string strError = "File upload failed for param.dat";
                                 log.Warn(strError);
                                 CustomLogger.LogEvent(LogEvents.Warn, strError);
                                 // count++ < 3 allows four attempts in all, three seconds apart,
@@ -728,8 +724,7 @@ namespace MPUpdater.ViewModel
                 // An update file keeps its number only if that number is above the last one taken;
                 // otherwise it takes the next one. Files numbered 0 are left out by the filter
                 // above. Last() throws if the key archive held no numbered file.
-                KeyValuePair<Int32, UpdateFileItem> lastItem = updateItemsDict.Last();
-                Int32 lastNumber = lastItem.Key;
+                Int32 lastNumber = updateItemsDict.Last().Key;
 
                 if (lastNumber < itemPair.Key)
                 {
@@ -986,7 +981,7 @@ namespace MPUpdater.ViewModel
                 CancellationTokenSource cts = new CancellationTokenSource();
                 CancellationToken token = cts.Token;
 
-                Task.Factory.StartNew(() => RunRestatWait(token)
+                Task.Factory.StartNew(() => RunRestartWait(token)
                     , token)
                     .ContinueWith(r => RunRestartWaitFinished(ctx, r));
 
@@ -1011,7 +1006,7 @@ namespace MPUpdater.ViewModel
             CancellationTokenSource cts = new CancellationTokenSource();
             CancellationToken token = cts.Token;
 
-            Task.Factory.StartNew(() => RunRestatWait(token, deviceLastMode)
+            Task.Factory.StartNew(() => RunRestartWait(token, deviceLastMode)
                 , token)
                 .ContinueWith(r => RunRestartWaitFinished(ctx, r));
 
@@ -1061,7 +1056,7 @@ namespace MPUpdater.ViewModel
         /// Once the clock has started, the device has one minute to come back Online before
         /// RestartApp is returned.
         /// </summary>
-        private RestartWaitEnum RunRestatWait(CancellationToken token, MPDeviceMode? initialMode = null)
+        private RestartWaitEnum RunRestartWait(CancellationToken token, MPDeviceMode? initialMode = null)
         {
             CustomLogger.LogEvent(LogEvents.Info, "Waiting for restart...");
             TimeSpan timeOut = TimeSpan.FromMinutes(1.0);
