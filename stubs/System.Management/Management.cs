@@ -81,22 +81,18 @@ namespace System.Management
             Regex deviceId = LikePattern(Regex.Replace(match.Groups[1].Value, @"\\(.)", "$1"));
 
             var found = new List<ManagementObject>();
-            string path = Environment.GetEnvironmentVariable(DevicesVariable);
-            if (!string.IsNullOrEmpty(path) && File.Exists(path))
+            foreach (string line in ReadDevices(Environment.GetEnvironmentVariable(DevicesVariable)).Where(x => x.Trim().Length > 0))
             {
-                foreach (string line in File.ReadAllLines(path).Where(x => x.Trim().Length > 0))
+                string[] fields = line.Split('\t');
+                if (deviceId.IsMatch(fields[0]))
                 {
-                    string[] fields = line.Split('\t');
-                    if (deviceId.IsMatch(fields[0]))
+                    found.Add(new ManagementObject(new Dictionary<string, object>
                     {
-                        found.Add(new ManagementObject(new Dictionary<string, object>
-                        {
-                            { "DeviceID", fields[0] },
-                            { "Caption", fields[1] },
-                            { "ConfigManagerErrorCode", uint.Parse(fields[2]) },
-                            { "Service", fields[3] },
-                        }));
-                    }
+                        { "DeviceID", fields[0] },
+                        { "Caption", fields[1] },
+                        { "ConfigManagerErrorCode", uint.Parse(fields[2]) },
+                        { "Service", fields[3] },
+                    }));
                 }
             }
             return new ManagementObjectCollection(found);
@@ -104,6 +100,21 @@ namespace System.Management
 
         public void Dispose()
         {
+        }
+
+        /// <summary>
+        /// The file may go at any moment, as a device is unplugged, and then there are no devices.
+        /// </summary>
+        private static string[] ReadDevices(string path)
+        {
+            try
+            {
+                return string.IsNullOrEmpty(path) ? new string[0] : File.ReadAllLines(path);
+            }
+            catch (FileNotFoundException)
+            {
+                return new string[0];
+            }
         }
 
         /// <summary>
