@@ -242,8 +242,8 @@ namespace MPUpdater.Core.Service.Impl
       // never used. IDs are compared as four-digit uppercase hex (0x1A2 becomes "01A2"). IsMatch
       // finds a match anywhere in the text unless the pattern itself is anchored.
       return ((anySerial || serialRx.IsMatch(device.SerialNumber))
-                     && (anyVendor || vendorRx.IsMatch(device.VendorId.ToString("X4")))
-                     && (anyProduct || productRx.IsMatch(device.ProductId.ToString("X4"))));
+             && (anyVendor || vendorRx.IsMatch(device.VendorId.ToString("X4")))
+             && (anyProduct || productRx.IsMatch(device.ProductId.ToString("X4"))));
     }
 
     public IUpdateFileItems UnzipFromBytes(byte[] fileSource)
